@@ -12,6 +12,7 @@ internal static class Tabkeep
     private static readonly object Gate = new object();
     private static volatile bool stopping = false;
     private static Process service = null;
+    private static readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
     private static int Main(string[] args)
     {
@@ -114,6 +115,7 @@ internal static class Tabkeep
             }
         }
         catch { }
+        finally { stopped.Set(); }
     }
 
     // Watchdog for the billing service. Single-instance; keeps node running, restarts
@@ -153,6 +155,7 @@ internal static class Tabkeep
                 service = null;
                 if (!stopping) Thread.Sleep(5000);
             }
+            stopped.WaitOne();
             GC.KeepAlive(mutex);
         }
     }
