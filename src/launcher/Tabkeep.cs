@@ -18,10 +18,10 @@ internal static class Tabkeep
     {
         try
         {
-            string data = Path.Combine(Dir, "data-folder.txt");
-            if (File.Exists(data))
+            string dataFolderFile = Path.Combine(Dir, "data-folder.txt");
+            if (File.Exists(dataFolderFile))
             {
-                string chosen = File.ReadAllText(data).Trim();
+                string chosen = File.ReadAllText(dataFolderFile).Trim();
                 if (chosen.Length > 0) Data = chosen;
             }
         }
